@@ -1,0 +1,16 @@
+using System.Data;
+
+namespace LeadTracker.Data.Entities
+{
+    public class Parameter
+    {
+        public ParameterDirection Direction { get; set; }
+        public string ParameterName { get; set; }
+
+        public int? Size { get; set; }
+
+        public DbType Type { get; set; }
+
+        public object Value { get; set; }
+    }
+}
