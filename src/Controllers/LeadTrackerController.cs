@@ -51,6 +51,7 @@ namespace LeadTracker.Controllers
                 MailSettingsMailFrom = MailSettings.MailFrom,
                 MailDisplayName = MailSettings.DisplayName,
                 MailSettingsApiKey = MailSettings.ApiKey,
+                MailSettingsHost = MailSettings.Host,
             };
         }
     }

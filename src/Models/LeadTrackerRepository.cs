@@ -187,7 +187,7 @@ namespace LeadTracker.Models
                 {
                     command.CommandText = "dbo.UpdateLeadState";
                     command.CommandType = CommandType.StoredProcedure;
-                    command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@LEADID", SqlDbType.TinyInt) { Value = LEADID });
+                    command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@LEADID", SqlDbType.Int) { Value = LEADID });
                     command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@STATELEADID", SqlDbType.TinyInt) { Value = STATELEADID });
 
                     if (command.Connection.State != System.Data.ConnectionState.Open)

@@ -10,12 +10,14 @@ namespace LeadTracker.Models.Entities
         public string MailSettingsMailFrom { get; set; }
         public string MailDisplayName { get; set; }
         public string MailSettingsApiKey { get; set; }
+        public string MailSettingsHost { get; set; }
     }
     public class MailSettings
     {
         public string MailFrom { get; set; }
         public string DisplayName { get; set; }
         public string ApiKey { get; set; }
+        public string Host { get; set; }
     }
     public class PathsFileNames
     {
