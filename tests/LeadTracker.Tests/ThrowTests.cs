@@ -1,6 +1,5 @@
 using System.Net;
 using System.Threading.Tasks;
-using LeadTracker;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json.Linq;
 using Xunit;
