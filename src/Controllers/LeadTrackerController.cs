@@ -44,6 +44,7 @@ namespace LeadTracker.Controllers
             throw new System.InvalidOperationException("This is an unhandled exception");
         }
 
+        [NonAction]
         public AppSettings AppSettings()
         {
             return new AppSettings

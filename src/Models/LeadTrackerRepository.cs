@@ -124,16 +124,18 @@ namespace LeadTracker.Models
 
                     foreach (var p in item.SelectToken("lead.data").Children())
                     {
-                        // A property's text such as "NAME": "Ann" loses its quotes and splits on
-                        // ':' into the key NAME and the value Ann.
-                        var prop = p.ToString().Replace("\"", "").Split(':');
+                        // Each property is stored as its name and its value: a string as it is, any
+                        // other value as its JSON text (a date without its quotes), so "NAME": "Ann"
+                        // stores the key NAME and the value Ann, and "OK": true the value true.
+                        var prop = (JProperty)p;
+                        var value = prop.Value.Type == JTokenType.String ? (string)prop.Value : prop.Value.ToString(Formatting.None).Trim('"');
 
                         command.Parameters.Clear();
                         command.CommandText = "dbo.AddLeadData";
                         command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@LEADID", SqlDbType.Int) { Value = idLead.ToString() });
-                        command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@KEY", SqlDbType.NVarChar) { Value = prop[0].Trim() });
-                        command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@VALUE", SqlDbType.NVarChar) { Value = prop[1].Trim() });
+                        command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@KEY", SqlDbType.NVarChar) { Value = prop.Name.Trim() });
+                        command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@VALUE", SqlDbType.NVarChar) { Value = value.Trim() });
 
                         if (command.Connection.State != System.Data.ConnectionState.Open)
                             command.Connection.Open();

@@ -51,12 +51,13 @@ namespace LeadTracker.Models
 
                 foreach (var p in item.SelectToken("lead.data").Children())
                 {
-                    // Same split as LeadTrackerRepository: quotes are stripped and the text splits
-                    // on ':', so "NAME": "Ann" stores NAME = Ann.
-                    var prop = p.ToString().Replace("\"", "").Split(':');
+                    // As in LeadTrackerRepository: the property's name and its value, a string as
+                    // it is and any other value as its JSON text, so "NAME": "Ann" stores NAME = Ann.
+                    var prop = (JProperty)p;
+                    var value = prop.Value.Type == JTokenType.String ? (string)prop.Value : prop.Value.ToString(Formatting.None).Trim('"');
                     parameters = new List<Parameter> { CreateParameter("@LEADID", DbType.Int32, ParameterDirection.Input, LEADID),
-                    CreateParameter("@KEY", DbType.String, ParameterDirection.Input, prop[0].Trim()),
-                    CreateParameter("@VALUE", DbType.String, ParameterDirection.Input, prop[1].Trim())};
+                    CreateParameter("@KEY", DbType.String, ParameterDirection.Input, prop.Name.Trim()),
+                    CreateParameter("@VALUE", DbType.String, ParameterDirection.Input, value.Trim())};
                     int ext = ExecuteScalar<int>(StoredProceduresLeads.AddLeadData, parameters);
 
                 }

@@ -24,11 +24,11 @@ namespace LeadTracker.Tests
         [Fact]
         public async Task AddStoresTheLeadWithItsDataAndIdtrx()
         {
-            var response = await _client.PostAsync("api/leadtracker/add", Json("""{"lead": {"campaignid": 1, "inputtypeid": 2, "idtrx": 77, "data": {"PHONE": "1001", "NAME": "Ann"}}}"""));
+            var response = await _client.PostAsync("api/leadtracker/add", Json("""{"lead": {"campaignid": 1, "inputtypeid": 2, "idtrx": 77, "data": {"PHONE": "1001", "NAME": "Ann \"Annie\" Lee", "WEB": "https://example.com"}}}"""));
 
             var id = int.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal("1 2 77", _factory.Execute("SELECT concat_ws(' ', campaignid, inputtypeid, idtrx) FROM dbo.leads WHERE leadid = $1", id));
-            Assert.Equal("PHONE=1001 NAME=Ann", _factory.Execute("SELECT string_agg(key || '=' || value, ' ' ORDER BY leaddataid) FROM dbo.leaddata WHERE leadid = $1", id));
+            Assert.Equal("PHONE=1001 NAME=Ann \"Annie\" Lee WEB=https://example.com", _factory.Execute("SELECT string_agg(key || '=' || value, ' ' ORDER BY leaddataid) FROM dbo.leaddata WHERE leadid = $1", id));
         }
 
         [Fact]
@@ -63,6 +63,14 @@ namespace LeadTracker.Tests
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.True((bool)JObject.Parse(await response.Content.ReadAsStringAsync())["isError"]);
+        }
+
+        [Fact]
+        public async Task TheBareRouteAnswersNotFound()
+        {
+            var response = await _client.GetAsync("api/leadtracker");
+
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
         }
 
         [Fact]

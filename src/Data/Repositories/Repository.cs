@@ -178,7 +178,8 @@ namespace LeadTracker.Data.Repositories
                     command.Parameters.Add(dbParam);
                 }
                 sqlcon.Open();
-                return (T)command.ExecuteScalar();
+                var result = command.ExecuteScalar();
+                return result == null || result is DBNull ? default(T) : (T)result;
             }
         }
         protected IList<T> GetSql<T>(string storedProcedureName, IList<ParameterSql> parameters)
