@@ -18,10 +18,10 @@ namespace LeadTracker.Controllers
         public MailSettings MailSettings { get; }
         public LeadTrackerContext _leadTrackerContext { get; set; }
 
-        public LeadTrackerController([FromServices] LeadTrackerContext context, IOptions<MailSettings> adWordsApiConfig)
+        public LeadTrackerController([FromServices] LeadTrackerContext context, IOptions<MailSettings> mailSettings)
         {
             _leadTrackerRepository = new LeadTrackerRepository(context);
-            MailSettings = adWordsApiConfig.Value;
+            MailSettings = mailSettings.Value;
         }
 
 

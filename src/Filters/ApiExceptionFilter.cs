@@ -10,11 +10,11 @@ namespace LeadTracker.Filters
 {
     public class ApiExceptionFilter : ExceptionFilterAttribute
     {
-        private ILogger<ApiExceptionFilter> _Logger;
+        private ILogger<ApiExceptionFilter> _logger;
 
         public ApiExceptionFilter(ILogger<ApiExceptionFilter> logger)
         {
-            _Logger = logger;
+            _logger = logger;
         }
 
         public override void OnException(ExceptionContext context)
@@ -54,7 +54,7 @@ namespace LeadTracker.Filters
                 context.HttpContext.Response.StatusCode = 500;
 
                 // handle logging here
-                _Logger.LogError(0, context.Exception, msg);
+                _logger.LogError(0, context.Exception, msg);
             }
 
             // always return a JSON result

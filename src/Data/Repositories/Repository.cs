@@ -113,9 +113,9 @@ namespace LeadTracker.Data.Repositories
             _dbManager.ExecuteNonQuery(command);
         }
 
-        protected void ExecuteNonQuery(string parameterName, IList<Parameter> parameters)
+        protected void ExecuteNonQuery(string storedProcedureName, IList<Parameter> parameters)
         {
-            var command = _dbManager.GetStoredProcCommand(parameterName);
+            var command = _dbManager.GetStoredProcCommand(storedProcedureName);
             command.CommandTimeout = 600;
             if (parameters == null)
                 parameters = new List<Parameter>();
