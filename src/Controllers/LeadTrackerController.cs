@@ -28,8 +28,7 @@ namespace LeadTracker.Controllers
         [HttpPost("add")]
         public IActionResult AddLead([FromBody] JObject item)
         {
-            var settings = AppSettings();
-            return Ok(_leadTrackerRepository.AddLead(item, settings));
+            return Ok(_leadTrackerRepository.AddLead(item, AppSettings()));
         }
 
         [HttpPost("changestate")]

@@ -24,13 +24,12 @@ namespace LeadTracker.Filters
             if (apiException != null)
             {
                 // handle explicit 'known' API errors
-                var ex = apiException;
                 context.Exception = null;
-                apiError = new ApiError(ex.Message)
+                apiError = new ApiError(apiException.Message)
                 {
-                    Errors = ex.Errors
+                    Errors = apiException.Errors
                 };
-                context.HttpContext.Response.StatusCode = ex.StatusCode;
+                context.HttpContext.Response.StatusCode = apiException.StatusCode;
 
             }
             else if (context.Exception is UnauthorizedAccessException)

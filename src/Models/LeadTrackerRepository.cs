@@ -140,7 +140,7 @@ namespace LeadTracker.Models
                         if (command.Connection.State != System.Data.ConnectionState.Open)
                             command.Connection.Open();
 
-                        var r = command.ExecuteScalar();
+                        command.ExecuteScalar();
                     }
                     //get mail notifications config
                     if (!String.IsNullOrEmpty(dt2.Rows[0]["EMAIL_NOTIFICATIONS"].ToString()))

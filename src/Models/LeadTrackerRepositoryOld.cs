@@ -58,7 +58,7 @@ namespace LeadTracker.Models
                     parameters = new List<Parameter> { CreateParameter("@LEADID", DbType.Int32, ParameterDirection.Input, LEADID),
                     CreateParameter("@KEY", DbType.String, ParameterDirection.Input, prop.Name.Trim()),
                     CreateParameter("@VALUE", DbType.String, ParameterDirection.Input, value.Trim())};
-                    int ext = ExecuteScalar<int>(StoredProceduresLeads.AddLeadData, parameters);
+                    ExecuteScalar<int>(StoredProceduresLeads.AddLeadData, parameters);
 
                 }
 
